@@ -280,9 +280,11 @@ namespace Zenvonix.Deployment.Launcher
                 try
                 {
                     var comparator = new Version(versionOnDisk.Value);
-                    // Newer or equal versions are kept. A directory name that is not a version
-                    // throws and is only logged by the catch below.
-                    if (comparator.CompareTo(launchingSoftware.Version) >= 0)
+                    // Newer or equal versions are kept, and protect the dependencies of their last
+                    // launch below. A directory name that is not a version throws and is only
+                    // logged by the catch below.
+                    var isOlder = comparator.CompareTo(launchingSoftware.Version) < 0;
+                    if (!isOlder && !launches.ContainsKey(versionOnDisk.Value))
                     {
                         continue; // Future or same version. Safe
                     }
@@ -300,7 +302,7 @@ namespace Zenvonix.Deployment.Launcher
 
                     // A version is kept while any of its launches is less than three months old.
                     // Only its newest launch's dependencies are then protected.
-                    if (ShouldBeRemoved(launches[versionOnDisk.Value]))
+                    if (isOlder && ShouldBeRemoved(launches[versionOnDisk.Value]))
                     {
                         if (Remove(versionOnDisk.Key))
                         {
