@@ -38,13 +38,14 @@ namespace Zenvonix.Deployment.Launcher
             logsTextBox.Lines = new List<string>(logs).ToArray();
             if (buttons == MessageBoxButtons.RetryCancel)
             {
-                AddButton("Cancel", DialogResult.Cancel);
+                CancelButton = AddButton("Cancel", DialogResult.Cancel);
                 AcceptButton = AddButton("Retry", DialogResult.Retry);
             }
             else
             {
                 AcceptButton = AddButton("OK", DialogResult.OK);
             }
+            ActiveControl = (Control)AcceptButton;
             return ShowDialog();
         }
 

@@ -33,7 +33,9 @@ namespace Zenvonix.Tests
 
         public static string OtherSigned => otherSigned.Value;
 
-        public static string DevCertificateFile => Path.Combine(DevSigned + "-cert", "cert.cer");
+        public static string DevCertificateFile => Path.Combine(CertificateFolder(Path.GetFileName(DevSigned)), "cert.cer");
+
+        static string CertificateFolder(string name) => Path.Combine(Path.GetTempPath(), "zenvonix-tests-cert-" + name);
 
         public static string NewFolder()
         {
@@ -64,7 +66,8 @@ namespace Zenvonix.Tests
             }
             var folder = Path.Combine(root, name);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(repository, "stubs", "publish.sh")}\" \"{folder}\" 1.0.0.0") { UseShellExecute = false };
-            start.EnvironmentVariables["ZENVONIX_DEV_CERT_DIR"] = Path.Combine(root, name + "-cert");
+            // One certificate a subject per machine, so that the user's trust store does not grow with every run.
+            start.EnvironmentVariables["ZENVONIX_DEV_CERT_DIR"] = CertificateFolder(name);
             start.EnvironmentVariables["ZENVONIX_DEV_SUBJECT"] = subject;
             using (var process = Process.Start(start))
             {
