@@ -40,8 +40,8 @@ namespace Zenvonix.Security.SoftwareAuthentication
         }
 
         /// <summary>
-        /// Accepts the certificate only if its subject parses and matches the override subject or
-        /// the Zenvonix subject.
+        /// Accepts the certificate only if its chain is trusted on this machine and its subject
+        /// parses and matches the override subject or the Zenvonix subject.
         /// </summary>
         private bool VerifyCertificate(string certificatePath, string subjectName)
         {
@@ -50,6 +50,15 @@ namespace Zenvonix.Security.SoftwareAuthentication
             {
                 log.Debug("Could not extract a certificate from: " + certificatePath);
                 return false;
+            }
+
+            using (var chain = new X509Chain())
+            {
+                if (!chain.Build(certificate))
+                {
+                    log.Information("Certificate " + certificate.SubjectName.Name + " is not trusted on this machine.");
+                    return false;
+                }
             }
 
             var certificateSubject = SubjectName.Parse(certificate.SubjectName.Name);

@@ -145,6 +145,15 @@ namespace Zenvonix.Tests
             Assert.True(await authenticator.VerifySignatureSource());
             Assert.True(await authenticator.VerifyStream(File.OpenRead(Path.Combine(Published.DevSigned, "Client", "1.0.0.0.zip")), ClientMetadata(Published.DevSigned).ToAuthenticationMetadata()));
 
+            // A certificate made with the accepted subject but trusted by no one is refused.
+            var selfMade = Path.Combine(Published.NewFolder(), "self.cer");
+            using (var openssl = System.Diagnostics.Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj \"/{Published.DevSubject}\" -keyout \"{selfMade}.key\" -outform DER -out \"{selfMade}\""))
+            {
+                openssl.WaitForExit();
+            }
+            var untrusted = new SoftwareAuthenticator(new CertificateFileSource(selfMade, new Files(), log), null, new Certificates(log, VerificationType.Certificate), log);
+            Assert.False(await untrusted.VerifySignatureSource());
+
             Environment.SetEnvironmentVariable("ZENVONIX_CERT_CN", "CN=Someone Else");
             var refused = new SoftwareAuthenticator(new CertificateFileSource(certificate, new Files(), log), null, new Certificates(log, VerificationType.Certificate), log);
             Assert.False(await refused.VerifySignatureSource());
