@@ -25,11 +25,11 @@ namespace Zenvonix.Tests
 
         string Folder(string product, string version) => Path.Combine(dataHome, "Zenvonix", "Software", product, version);
 
-        void Launched(string version, string dependency, int monthsAgo)
+        void Launched(string version, string dependency, int monthsAgo, string product = "Client")
         {
-            Directory.CreateDirectory(Folder("Client", version));
+            Directory.CreateDirectory(Folder(product, version));
             Directory.CreateDirectory(Folder("Tools", version));
-            var entry = new LaunchEntry { ProductId = "Client", Version = version, TimeStamp = DateTime.Now.AddMonths(-monthsAgo), Dependencies = dependency };
+            var entry = new LaunchEntry { ProductId = product, Version = version, TimeStamp = DateTime.Now.AddMonths(-monthsAgo), Dependencies = dependency };
             Directory.CreateDirectory(Path.Combine(dataHome, "Zenvonix", "Launcher"));
             File.AppendAllLines(Path.Combine(dataHome, "Zenvonix", "Launcher", "launches.log"), new[] { JsonSerializer.Serialize(entry) });
         }
@@ -50,6 +50,19 @@ namespace Zenvonix.Tests
             var kept = new[] { "1.5.0.0", "2.0.0.0", "3.0.0.0" };
             Assert.Equal(kept, Directory.GetDirectories(Path.Combine(dataHome, "Zenvonix", "Software", "Client")).Select(Path.GetFileName).OrderBy(x => x));
             Assert.Equal(kept.Take(2), Directory.GetDirectories(Path.Combine(dataHome, "Zenvonix", "Software", "Tools")).Select(Path.GetFileName).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Clean_KeepsTheDependenciesOfOtherProducts()
+        {
+            Launched("1.0.0.0", "Tools@1.0.0.0", 4);
+            Launched("2.0.0.0", "Tools@2.0.0.0", 0);
+            Launched("1.0.0.0", "Tools@1.0.0.0", 0, "Viewer");
+            var log = TestLog.Create();
+            var cache = new Cache(new FileSystem(), new LaunchLog(new FileSystem(), log), log);
+
+            Assert.Equal(1, cache.Clean(new SoftwareMetadata { ProductId = "Client", Version = new Version(2, 0, 0, 0) }));
+            Assert.True(Directory.Exists(Folder("Tools", "1.0.0.0")));
         }
     }
 }

@@ -65,6 +65,16 @@ namespace Zenvonix.Tests
         }
 
         [Fact]
+        public async Task Launch_PassesAnExplicitUrlQueryEndingInABackslash()
+        {
+            using (var server = new LocalServer(Published.DevSigned))
+            {
+                await Create(server.Url, @"&urlQuery=C:\folder\").Launch(false, false);
+                Assert.Equal(new[] { "/urlquery", @"C:\folder\" }, StartedArguments().Split('\n').Skip(2).Take(2).Select(x => x.Trim()));
+            }
+        }
+
+        [Fact]
         public async Task Launch_FromTheCacheAndAfterAChangedFile()
         {
             using (var server = new LocalServer(Published.DevSigned))

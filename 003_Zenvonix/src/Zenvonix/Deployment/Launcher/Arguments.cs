@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace Zenvonix.Deployment.Launcher
@@ -231,12 +232,13 @@ namespace Zenvonix.Deployment.Launcher
         }
 
         /// <summary>
-        /// Wraps the value in double quotes and turns each inner quote into three. For example a"b
-        /// becomes "a"""b". Null gives an empty string, so an absent url query adds no argument.
+        /// Wraps the value in double quotes, doubles the backslashes before a quote or at the end
+        /// and turns each inner quote into three. For example a"b becomes "a"""b" and a\ becomes
+        /// "a\\". Null gives an empty string, so an absent url query adds no argument.
         /// </summary>
         internal static string EscapeArgument(string argument)
         {
-            return argument != null ? "\"" + argument.Replace("\"", "\"\"\"") + "\"" : "";
+            return argument != null ? "\"" + Regex.Replace(argument, @"(\\+)(?=""|\z)", "$1$1").Replace("\"", "\"\"\"") + "\"" : "";
         }
 
         public override string ToString()

@@ -226,8 +226,9 @@ namespace Zenvonix.Deployment.Launcher
         }
 
         /// <summary>
-        /// Starts by treating every dependency recorded in any launch as removable. Versions that
-        /// are kept take their dependencies off that list, and whatever remains is deleted.
+        /// Starts by treating every dependency recorded in the launching product's launches, and in
+        /// no other product's, as removable. Versions that are kept take their dependencies off that
+        /// list, and whatever remains is deleted.
         /// </summary>
         int CleanInternal(SoftwareMetadata launchingSoftware)
         {
@@ -240,8 +241,10 @@ namespace Zenvonix.Deployment.Launcher
             // Get all the launches ever
             var allLaunches = launchLog.GetStatistics();
 
-            // Get all dependencies. These should not be removed
-            var dependencies = allLaunches.Select(GetDependencies).SelectMany(x => x).Distinct().ToList();
+            // Get all dependencies. Those of other products' launches are not cleaned here and
+            // should not be removed
+            var dependencies = allLaunches.Select(GetDependencies).SelectMany(x => x).Distinct()
+                .Except(allLaunches.Where(x => !x.ProductId.Equals(launchingSoftware?.ProductId, StringComparison.OrdinalIgnoreCase)).SelectMany(GetDependencies)).ToList();
 
             var productLaunches = allLaunches.Where(x => x.ProductId.Equals(launchingSoftware ?.ProductId, StringComparison.OrdinalIgnoreCase));
 
