@@ -37,12 +37,11 @@ namespace Zenvonix.Security.SoftwareAuthentication
 
                 using (var download = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 {
-                    // Without a Content-Length no fraction can be computed, so progress is skipped
-                    // and cancellation is not passed to the copy.
+                    // Without a Content-Length no fraction can be computed, so progress is skipped.
                     if (onProgress == null || contentLength == null)
                     {
                         // no progress... just copy the data to the destination
-                        await download.CopyToAsync(destination).ConfigureAwait(true);
+                        await download.CopyToAsync(destination, bufferSize, cancellationToken).ConfigureAwait(true);
                         return response.StatusCode;
                     }
 

@@ -97,9 +97,11 @@ namespace Zenvonix.Deployment.Launcher
         public void Move(string sourceDirName, string destDirName, bool overwrite)
         {
             // Creating first guarantees that the parent chain exists and that the recursive delete
-            // below has something to remove instead of throwing.
+            // below has something to remove instead of throwing. Without overwrite only a
+            // destination created here is removed, so the move fails on an existing one.
+            var existed = System.IO.Directory.Exists(destDirName);
             System.IO.Directory.CreateDirectory(destDirName);
-            if (overwrite)
+            if (overwrite || !existed)
             {
                 System.IO.Directory.Delete(destDirName, true);
             }

@@ -19,7 +19,7 @@ namespace Zenvonix.Deployment.Launcher
         public static async Task<HttpStatusCode> DownloadAsync(this System.Net.Http.HttpClient client, Uri requestUri, System.IO.Stream destination, IProgress<float> onProgress, CancellationToken cancellationToken = default)
         {
             // Get the http headers first to examine the content length  
-            using (var response = await client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
                 if (!response.IsSuccessStatusCode)
                 {
@@ -33,7 +33,7 @@ namespace Zenvonix.Deployment.Launcher
                     // Ignore progress if input or package size is null.  
                     if (onProgress == null || !contentLength.HasValue)
                     {
-                        await download.CopyToAsync(destination);
+                        await download.CopyToAsync(destination, bufferSize, cancellationToken);
                         return response.StatusCode;
                     }
 

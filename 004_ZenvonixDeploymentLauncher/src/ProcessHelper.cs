@@ -88,7 +88,13 @@ namespace Zenvonix.Deployment.Launcher
                 }
             }
 
-            return (otherProcesses.Count > 0, otherProcesses.ConvertAll(p => (p.Id, p.SessionId)));
+            var result = (otherProcesses.Count > 0, otherProcesses.ConvertAll(p => (p.Id, p.SessionId)));
+            foreach (Process process in processes)
+            {
+                process.Dispose();
+            }
+            me.Dispose();
+            return result;
         }
 
         public Version GetAssemblyVersion()

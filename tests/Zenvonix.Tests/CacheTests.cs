@@ -64,5 +64,21 @@ namespace Zenvonix.Tests
             Assert.Equal(1, cache.Clean(new SoftwareMetadata { ProductId = "Client", Version = new Version(2, 0, 0, 0) }));
             Assert.True(Directory.Exists(Folder("Tools", "1.0.0.0")));
         }
+
+        [Fact]
+        public void DirectoryMove_WithAndWithoutOverwrite()
+        {
+            var directory = new Deployment.Launcher.Directory();
+            var source = Directory.CreateDirectory(Path.Combine(dataHome, "source")).FullName;
+            var target = Path.Combine(dataHome, "new", "target");
+            directory.Move(source, target, false);
+            Assert.True(Directory.Exists(target) && !Directory.Exists(source));
+
+            Directory.CreateDirectory(source);
+            Assert.Throws<IOException>(() => directory.Move(source, target, false));
+            File.WriteAllText(Path.Combine(source, "a.txt"), "a");
+            directory.Move(source, target, true);
+            Assert.True(File.Exists(Path.Combine(target, "a.txt")));
+        }
     }
 }
