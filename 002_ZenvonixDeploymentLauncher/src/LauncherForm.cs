@@ -58,6 +58,7 @@ namespace Zenvonix.Deployment.Launcher
                     // Forced so a retry can move the bar back down to 0.1 past whatever a previous
                     // attempt reached.
                     progressBar.SetProgress(0.1f, true);
+                    lastReportedProgress = -1;
                     launcherInfoText = Resources.Downloading;
                     break;
 
@@ -91,6 +92,7 @@ namespace Zenvonix.Deployment.Launcher
                 return;
             }
 
+            extractingProgress = 0;
             extractingTimer = new Timer { Interval = 1000 };
             extractingTimer.Tick += ExtractingTimerOnTick;
             extractingTimer.Start();
@@ -253,14 +255,17 @@ namespace Zenvonix.Deployment.Launcher
             // Text and bar are drawn straight onto the returned background image, then that image
             // becomes the layered window content.
             var background = Resources.Background;
-            TextRenderer.DrawText(
-                System.Drawing.Graphics.FromImage(background),
-                launcherInfoText,
-                infoTextFont,
-                new System.Drawing.Point(35, 87),
-                System.Drawing.Color.White);
+            using (var graphics = System.Drawing.Graphics.FromImage(background))
+            {
+                TextRenderer.DrawText(
+                    graphics,
+                    launcherInfoText,
+                    infoTextFont,
+                    new System.Drawing.Point(35, 87),
+                    System.Drawing.Color.White);
 
-            progressBar.Draw(System.Drawing.Graphics.FromImage(background));
+                progressBar.Draw(graphics);
+            }
             SetBackgroundBitmap(background, new Padding(0));
         }
 
