@@ -150,6 +150,7 @@ namespace Zenvonix.Tests
             using (var openssl = System.Diagnostics.Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj \"/{Published.DevSubject}\" -keyout \"{selfMade}.key\" -outform DER -out \"{selfMade}\""))
             {
                 openssl.WaitForExit();
+                Assert.Equal(0, openssl.ExitCode);
             }
             var untrusted = new SoftwareAuthenticator(new CertificateFileSource(selfMade, new Files(), log), null, new Certificates(log, VerificationType.Certificate), log);
             Assert.False(await untrusted.VerifySignatureSource());
