@@ -56,8 +56,8 @@ namespace Zenvonix.Security.SoftwareAuthentication
                 }
                 catch (Exception x)
                 {
-                    log.Warning($"Could not copy signature carrier from {this.path} to {targetPath}" + ": " + x.Message);
-                    return Task.FromResult((String)null);
+                    log.Warning($"Could not copy signature carrier from {this.path} to {targetPath}: {x.Message}");
+                    return Task.FromResult<string>(null);
                 }
 
                 return Task.FromResult(targetPath);

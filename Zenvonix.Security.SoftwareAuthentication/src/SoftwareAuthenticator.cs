@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -148,9 +149,7 @@ namespace Zenvonix.Security.SoftwareAuthentication
                 }
             }
 
-            // Non-short-circuit AND; both sides are plain booleans so the result is the same as
-            // with &&.
-            if (!allChecksOk & retry)
+            if (!allChecksOk && retry)
             {
                 return CheckSumCheckResult.CheckSumsClientServerMismatch;
             }
@@ -197,9 +196,9 @@ namespace Zenvonix.Security.SoftwareAuthentication
         /// True when a file appears on only one side; each such file is logged with the side that
         /// has it.
         /// </summary>
-        private bool HasFileCountMismatch(System.Collections.Generic.IReadOnlyDictionary<string, string> clientCheckSums, System.Collections.Generic.IReadOnlyDictionary<string, string> serverCheckSums)
+        private bool HasFileCountMismatch(IReadOnlyDictionary<string, string> clientCheckSums, IReadOnlyDictionary<string, string> serverCheckSums)
         {
-            var unique = new System.Collections.Generic.HashSet<string>(clientCheckSums.Keys);
+            var unique = new HashSet<string>(clientCheckSums.Keys);
             unique.SymmetricExceptWith(serverCheckSums.Keys);
             if (unique.Count == 0)
             {
@@ -268,7 +267,7 @@ namespace Zenvonix.Security.SoftwareAuthentication
             }
 
             // assume it is the correct server certificate
-            // we shouldn't have to cache this, but it,s a nice security enhancement. Can also help if we run multiple things that validate it at the same time (threading), so all work on non-temporary files.
+            // we shouldn't have to cache this, but it's a nice security enhancement. Can also help if we run multiple things that validate it at the same time (threading), so all work on non-temporary files.
             certificate = certificates.ExtractCertificate(path);
 
             // try to remove the file now, as it should never be needed again. If we can't remove it, a subsequent call might fail on it..
