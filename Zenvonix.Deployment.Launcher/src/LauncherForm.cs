@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -27,7 +29,7 @@ namespace Zenvonix.Deployment.Launcher
         private float lastReportedProgress = -1;
 
         private readonly ProgressBar progressBar;
-        private System.Drawing.Font infoTextFont;
+        private Font infoTextFont;
         private string launcherInfoText = "";
         private Timer extractingTimer;
         private int extractingProgress;
@@ -35,14 +37,14 @@ namespace Zenvonix.Deployment.Launcher
         /// Stays false until a status, progress or error arrives, so the window is never shown
         /// before there is something to display.
         /// </summary>
-        private bool hasReasonToBeVisible = false;
+        private bool hasReasonToBeVisible;
 
         public LauncherForm()
         {
             InitializeComponent();
 
-            progressBar = new ProgressBar(new System.Drawing.Rectangle(38, 108, 222, 3));
-            infoTextFont = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, (byte) 0);
+            progressBar = new ProgressBar(new Rectangle(38, 108, 222, 3));
+            infoTextFont = new Font("Segoe UI", 9, FontStyle.Regular, GraphicsUnit.Point, 0);
         }
 
         public void Init(LaunchManager launcher)
@@ -151,7 +153,7 @@ namespace Zenvonix.Deployment.Launcher
             }
         }
 
-        public async Task OnError(bool isPermanent, bool redownloadOnRetry, string message, System.Collections.Generic.IReadOnlyCollection<string> logs)
+        public async Task OnError(bool isPermanent, bool redownloadOnRetry, string message, IReadOnlyCollection<string> logs)
         {
             BringWindowToFrontIfNeeded();
             using (var errorMessageForm = new ErrorMessageForm())
@@ -255,14 +257,14 @@ namespace Zenvonix.Deployment.Launcher
             // Text and bar are drawn straight onto the returned background image, then that image
             // becomes the layered window content.
             var background = Resources.Background;
-            using (var graphics = System.Drawing.Graphics.FromImage(background))
+            using (var graphics = Graphics.FromImage(background))
             {
                 TextRenderer.DrawText(
                     graphics,
                     launcherInfoText,
                     infoTextFont,
-                    new System.Drawing.Point(35, 87),
-                    System.Drawing.Color.White);
+                    new Point(35, 87),
+                    Color.White);
 
                 progressBar.Draw(graphics);
             }

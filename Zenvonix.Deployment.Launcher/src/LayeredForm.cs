@@ -10,7 +10,7 @@ namespace Zenvonix.Deployment.Launcher
     /// </summary>
     public class LayeredForm : Form
     {
-        private System.Drawing.Bitmap backgroundBitmap;
+        private Bitmap backgroundBitmap;
         private bool moveable;
 
         public LayeredForm()
@@ -24,7 +24,7 @@ namespace Zenvonix.Deployment.Launcher
             ShowInTaskbar = false;
         }
 
-        public void SetBackgroundBitmap(System.Drawing.Bitmap bitmap, Padding padding)
+        public void SetBackgroundBitmap(Bitmap bitmap, Padding padding)
         {
             backgroundBitmap = bitmap;
             Padding = padding;
@@ -83,7 +83,7 @@ namespace Zenvonix.Deployment.Launcher
                 const int HTCAPTION = 0x2;
                 if (m.Msg == WM_NCHITTEST)
                 {
-                    m.Result = new System.IntPtr(HTCAPTION);
+                    m.Result = new IntPtr(HTCAPTION);
                     return;
                 }
             }
@@ -93,7 +93,7 @@ namespace Zenvonix.Deployment.Launcher
                 const int MA_NOACTIVATE = 0x3;
                 if (m.Msg == WM_MOUSEACTIVATE)
                 {
-                    m.Result = new System.IntPtr(MA_NOACTIVATE);
+                    m.Result = new IntPtr(MA_NOACTIVATE);
                     return;
                 }
             }
@@ -120,9 +120,9 @@ namespace Zenvonix.Deployment.Launcher
             OnPaintLayered(paintEventArgs);
             g.Dispose();
 
-            IntPtr hBitmap = System.IntPtr.Zero;
-            IntPtr oldBitmap = System.IntPtr.Zero;
-            IntPtr screenDc = User32.GetDC(System.IntPtr.Zero);
+            IntPtr hBitmap = IntPtr.Zero;
+            IntPtr oldBitmap = IntPtr.Zero;
+            IntPtr screenDc = User32.GetDC(IntPtr.Zero);
             IntPtr memDc = Gdi32.CreateCompatibleDC(screenDc);
             try
             {
@@ -149,9 +149,9 @@ namespace Zenvonix.Deployment.Launcher
             {
                 // Cleanup order: the old bitmap is put back in the memory DC before the created
                 // bitmap is deleted, then the DC itself.
-                User32.ReleaseDC(System.IntPtr.Zero, screenDc);
+                User32.ReleaseDC(IntPtr.Zero, screenDc);
 
-                if (hBitmap != System.IntPtr.Zero)
+                if (hBitmap != IntPtr.Zero)
                 {
                     Gdi32.SelectObject(memDc, oldBitmap);
                     Gdi32.DeleteObject(hBitmap);

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 
 namespace Zenvonix.Deployment.Launcher
@@ -11,13 +12,13 @@ namespace Zenvonix.Deployment.Launcher
         private float progress;
         private float value;
         private readonly object lockObj = new object();
-        private readonly System.Drawing.Rectangle bounds = System.Drawing.Rectangle.Empty;
+        private readonly Rectangle bounds;
         /// <summary>
         /// Starts true so the first UpdateScreen draws even before any progress is set.
         /// </summary>
         private bool progressUpdated = true;
 
-        public ProgressBar(System.Drawing.Rectangle bounds)
+        public ProgressBar(Rectangle bounds)
         {
             this.bounds = bounds;
         }
@@ -52,9 +53,9 @@ namespace Zenvonix.Deployment.Launcher
             }
         }
 
-        public void Draw(System.Drawing.Graphics g)
+        public void Draw(Graphics g)
         {
-            var scaledValue = 0;
+            int scaledValue;
             lock (lockObj)
             {
                 if (progressUpdated)
@@ -62,30 +63,29 @@ namespace Zenvonix.Deployment.Launcher
                     progressUpdated = false;
                     // Interior excludes the one-pixel frame; with width 222, progress 0.5 gives
                     // 110 pixels.
-                    var toContainValue = bounds.Width - 2; //relative the bounds
-                    value = (float)System.Math.Round(toContainValue * progress);
+                    var interiorWidth = bounds.Width - 2;
+                    value = (float)Math.Round(interiorWidth * progress);
                 }
 
-                scaledValue = (int)System.Math.Round(value);
+                scaledValue = (int)Math.Round(value);
             }
 
             DrawProgressBar(g, scaledValue);
         }
 
-        private void DrawProgressBar(System.Drawing.Graphics g, int barWidth)
+        private void DrawProgressBar(Graphics g, int barWidth)
         {
             var progressColor = Color.FromArgb(255, 250, 250, 250);
 
-            using (System.Drawing.Brush fill = new System.Drawing.SolidBrush(progressColor))
-            using (System.Drawing.Pen frame = new System.Drawing.Pen(progressColor, 1))
+            using (Brush fill = new SolidBrush(progressColor))
+            using (Pen frame = new Pen(progressColor, 1))
             {
-                var boundsPlusValue = new System.Drawing.Rectangle(bounds.X + 1, bounds.Y + 1, barWidth, bounds.Height - 2);
+                var boundsPlusValue = new Rectangle(bounds.X + 1, bounds.Y + 1, barWidth, bounds.Height - 2);
                 DrawBox(g, boundsPlusValue, fill, frame);
             }
         }
 
-        private static void DrawBox(System.Drawing.Graphics g, System.Drawing.Rectangle bounds, System.Drawing.Brush fill,
-            System.Drawing.Pen frame)
+        private static void DrawBox(Graphics g, Rectangle bounds, Brush fill, Pen frame)
         {
             // Zero width skips drawing, since DrawRectangle would still leave a visible frame
             // line.

@@ -15,7 +15,7 @@ namespace Zenvonix.Deployment.Launcher
             this.form = form;
             // Progress<T> captures the UI context at construction, so reports from download
             // threads reach the form on the UI thread; must be built on that thread.
-            this.onDownloadProgress = new Progress<float>((float p) => this.form.SetDownloadProgress(p));
+            this.onDownloadProgress = new Progress<float>(p => this.form.SetDownloadProgress(p));
         }
 
         public IProgress<float> OnDownloadProgress => this.onDownloadProgress;
@@ -57,5 +57,5 @@ namespace Zenvonix.Deployment.Launcher
         {
             await form.OnSuccess();
         }
-    }   
+    }
 }
