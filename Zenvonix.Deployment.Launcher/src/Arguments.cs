@@ -26,11 +26,11 @@ namespace Zenvonix.Deployment.Launcher
         /// </summary>
         private static readonly HashSet<string> KnownParams = new HashSet<string>
         {
-            "productId",
-            "url",
-            "softwareUrl",
-            "purgeCache",
-            "urlQuery",
+            ProductIdParam,
+            ServerUrlParam,
+            SoftwareUrlParam,
+            PurgeCacheParam,
+            UrlQueryParam,
         };
 
         public string ProductId { get; }
@@ -82,7 +82,7 @@ namespace Zenvonix.Deployment.Launcher
 
             // Get mandatory parameter. The server url.
             var invalidUrlsList = new List<string>();
-            var serverUrlParam = query.Get("url");
+            var serverUrlParam = query.Get(ServerUrlParam);
             Uri serverUrl = null;
             // A missing url gives a null string, which makes the Uri constructor throw, so missing
             // and malformed both land in the invalid list.
@@ -92,18 +92,18 @@ namespace Zenvonix.Deployment.Launcher
             }
             catch
             {
-                invalidUrlsList.Add("url");
+                invalidUrlsList.Add(ServerUrlParam);
             }
 
             // Get optional parameter. The productid
-            var productIDParam = query.Get("productId");
-            if (string.IsNullOrEmpty(productIDParam))
+            var productIdParam = query.Get(ProductIdParam);
+            if (string.IsNullOrEmpty(productIdParam))
             {
-                productIDParam = "IDS7"; // Default to ids7
+                productIdParam = "IDS7"; // Default to ids7
             }
 
             // Get optional parameter. Software url
-            var softwareUrlParam = query.Get("softwareUrl");
+            var softwareUrlParam = query.Get(SoftwareUrlParam);
             // The software url is only inferred when a server url exists to derive it from.
             var haveToInferSoftwareUrl = string.IsNullOrEmpty(softwareUrlParam) && !string.IsNullOrEmpty(serverUrlParam);
             if (haveToInferSoftwareUrl)
@@ -139,11 +139,11 @@ namespace Zenvonix.Deployment.Launcher
             }
             catch
             {
-                invalidUrlsList.Add("softwareUrl");
+                invalidUrlsList.Add(SoftwareUrlParam);
             }
 
             // Handle urlquery. But first we must figure out how was it provided
-            var urlQuery = query.Get("urlQuery");
+            var urlQuery = query.Get(UrlQueryParam);
             var alternativeUrlQuery = false;
             // An explicit urlQuery takes precedence; unknown keys are only gathered when it is
             // absent or blank.
@@ -155,7 +155,7 @@ namespace Zenvonix.Deployment.Launcher
             }
 
             // Handle optional parameter. Purgecache
-            var purgeCache = bool.TrueString.Equals(query.Get("purgeCache"), StringComparison.OrdinalIgnoreCase);
+            var purgeCache = bool.TrueString.Equals(query.Get(PurgeCacheParam), StringComparison.OrdinalIgnoreCase);
 
             if (invalidUrlsList.Any())
             {
@@ -163,7 +163,7 @@ namespace Zenvonix.Deployment.Launcher
                 return false;
             }
 
-            arguments = new Arguments(productIDParam, serverUrl, softwareUrl, purgeCache, urlQuery, alternativeUrlQuery, args[0]);
+            arguments = new Arguments(productIdParam, serverUrl, softwareUrl, purgeCache, urlQuery, alternativeUrlQuery, args[0]);
             error = string.Empty;
             return true;
         }
@@ -244,8 +244,8 @@ namespace Zenvonix.Deployment.Launcher
         public override string ToString()
         {
             // Reports only how the url query was supplied, not its content.
-            var urlq = this.UrlQuery != null ? (this.AlternativeUrlQuery ? "arguments" : "urlQuery") : "none";
-            return $"ProductId: {this.ProductId}, ServerUrl: {this.ServerUrl}, SoftwareUrl: {this.SoftwareUrl}, PurgeCache: {this.PurgeCache}, UrlQuery method: {urlq}";
+            var urlQueryMethod = this.UrlQuery != null ? (this.AlternativeUrlQuery ? "arguments" : "urlQuery") : "none";
+            return $"ProductId: {this.ProductId}, ServerUrl: {this.ServerUrl}, SoftwareUrl: {this.SoftwareUrl}, PurgeCache: {this.PurgeCache}, UrlQuery method: {urlQueryMethod}";
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Zenvonix.Deployment.Launcher
         /// </summary>
         public string GetDirectory(SoftwareMetadata software, bool forceUseLocalAppdata = false)
         {
-            if (forceUseLocalAppdata == false)
+            if (!forceUseLocalAppdata)
             {
                 if (IsInDirectory(software, programfilesCacheDirectory, out var result))
                 {
@@ -117,13 +117,13 @@ namespace Zenvonix.Deployment.Launcher
             const float oneMiB = 1.048576e+6f;
             // Twice the package size plus 100 MiB. For example a 500 MiB package needs more than
             // 1100 MiB free.
-            var reqSpace = software.SizeInBytes * 2 + 100 * 1048576L; // The space required = the size of the zip file + all the extracted files. with some margin.
-            var hasOk = freeDiskSpaceInBytes > reqSpace;
-            if (!hasOk)
+            var requiredSpace = software.SizeInBytes * 2 + 100 * 1048576L; // The space required = the size of the zip file + all the extracted files. with some margin.
+            var hasEnoughSpace = freeDiskSpaceInBytes > requiredSpace;
+            if (!hasEnoughSpace)
             {
-                log.Warning($"Only have {freeDiskSpaceInBytes / oneMiB:F1} Mb free disk space on {cacheDriveRoot}, but require {reqSpace / oneMiB:F1} Mb");
+                log.Warning($"Only have {freeDiskSpaceInBytes / oneMiB:F1} Mb free disk space on {cacheDriveRoot}, but require {requiredSpace / oneMiB:F1} Mb");
             }
-            return hasOk;
+            return hasEnoughSpace;
         }
 
         /// <summary>
@@ -142,9 +142,9 @@ namespace Zenvonix.Deployment.Launcher
 
             try
             {
-                var noDeleted = this.CleanInternal(launchingSoftware);
-                log.Debug($"Cache cleanup is done. Removed {noDeleted} directories");
-                return noDeleted;
+                var removedCount = this.CleanInternal(launchingSoftware);
+                log.Debug($"Cache cleanup is done. Removed {removedCount} directories");
+                return removedCount;
             }
             catch (Exception e)
             {
@@ -201,7 +201,7 @@ namespace Zenvonix.Deployment.Launcher
             // compared with the expected file list.
             string AsRelativePath(string filePath) => filePath.Replace(softwareDirectory + Path.DirectorySeparatorChar, string.Empty);
 
-            IEnumerable<string> filesOnDisk = fileSystem.Directory.GetFiles(softwareDirectory, true).Select(s => AsRelativePath(s));
+            IEnumerable<string> filesOnDisk = fileSystem.Directory.GetFiles(softwareDirectory, true).Select(AsRelativePath);
 
             // ExceptWith changes requiredFiles in place, so afterwards it holds only the missing
             // files.
@@ -243,12 +243,12 @@ namespace Zenvonix.Deployment.Launcher
 
             // Get all dependencies. Those of other products' launches are not cleaned here and
             // should not be removed
-            var dependencies = allLaunches.Select(GetDependencies).SelectMany(x => x).Distinct()
+            var dependencies = allLaunches.SelectMany(GetDependencies).Distinct()
                 .Except(allLaunches.Where(x => !x.ProductId.Equals(launchingSoftware?.ProductId, StringComparison.OrdinalIgnoreCase)).SelectMany(GetDependencies)).ToList();
 
-            var productLaunches = allLaunches.Where(x => x.ProductId.Equals(launchingSoftware ?.ProductId, StringComparison.OrdinalIgnoreCase));
+            var productLaunches = allLaunches.Where(x => x.ProductId.Equals(launchingSoftware?.ProductId, StringComparison.OrdinalIgnoreCase));
 
-            return this.CleanProductIfNeeded(productLaunches, launchingSoftware, ref dependencies) +
+            return this.CleanProductIfNeeded(productLaunches, launchingSoftware, dependencies) +
                           RemoveDependencies(dependencies);
         }
 
@@ -260,15 +260,15 @@ namespace Zenvonix.Deployment.Launcher
             return Remove(productDir);
         }
 
-        int CleanProductIfNeeded(IEnumerable<LaunchEntry> productLaunches, SoftwareMetadata launchingSoftware, ref List<string> dependenciesToRemove)
+        int CleanProductIfNeeded(IEnumerable<LaunchEntry> productLaunches, SoftwareMetadata launchingSoftware, List<string> dependenciesToRemove)
         {
             var productId = launchingSoftware.ProductId;
-            var noDeleted = 0;
+            var removedCount = 0;
             var productDirectory = Path.Combine(localappdataCacheDirectory, productId);
             if (!fileSystem.Directory.Exists(productDirectory))
             {
                 this.log.Debug(productDirectory + " does not exist, no need for cache cleaning");
-                return noDeleted;
+                return removedCount;
             }
 
             // Maps each version directory path to its last path segment, which is read as the
@@ -282,11 +282,11 @@ namespace Zenvonix.Deployment.Launcher
             {
                 try
                 {
-                    var comparator = new Version(versionOnDisk.Value);
+                    var diskVersion = new Version(versionOnDisk.Value);
                     // Newer or equal versions are kept, and protect the dependencies of their last
                     // launch below. A directory name that is not a version throws and is only
                     // logged by the catch below.
-                    var isOlder = comparator.CompareTo(launchingSoftware.Version) < 0;
+                    var isOlder = diskVersion.CompareTo(launchingSoftware.Version) < 0;
                     if (!isOlder && !launches.ContainsKey(versionOnDisk.Value))
                     {
                         continue; // Future or same version. Safe
@@ -297,7 +297,7 @@ namespace Zenvonix.Deployment.Launcher
                         this.log.Error("Found a directory for " + productId + ": " + versionOnDisk.Value + ", but no record of it being launched");
                         if (Remove(versionOnDisk.Key))
                         {
-                            noDeleted++;
+                            removedCount++;
                         }
 
                         continue;
@@ -309,12 +309,12 @@ namespace Zenvonix.Deployment.Launcher
                     {
                         if (Remove(versionOnDisk.Key))
                         {
-                            noDeleted++;
+                            removedCount++;
                         }
                     }
                     else
                     {
-                        // This version has been launced within allowed time frames. Version might have dependencies
+                        // This version has been launched within allowed time frames. Version might have dependencies
                         foreach (var dependency in GetDependenciesForLastLaunch(launches[versionOnDisk.Value]))
                         {
                             dependenciesToRemove.Remove(dependency);
@@ -327,12 +327,12 @@ namespace Zenvonix.Deployment.Launcher
                 }
             }
 
-            return noDeleted;
+            return removedCount;
         }
 
         int RemoveDependencies(IReadOnlyCollection<string> dependencies)
         {
-            var noDeleted = 0;
+            var removedCount = 0;
             var split = new[] { "@" };
             foreach (var dependency in dependencies)
             {
@@ -345,11 +345,11 @@ namespace Zenvonix.Deployment.Launcher
                 var pathToRemove = Path.Combine(localappdataCacheDirectory, splitDependencyId[0], splitDependencyId[1]);
                 if (Remove(pathToRemove))
                 {
-                    noDeleted++;
+                    removedCount++;
                 }
             }
 
-            return noDeleted;
+            return removedCount;
         }
 
         /// <summary>

@@ -9,14 +9,14 @@ namespace Zenvonix.Deployment.Launcher
     class Downloader
     {
         readonly SoftwareServer softwareServer;
-        readonly SoftwareAuthenticator softwareAuthentication;
+        readonly SoftwareAuthenticator softwareAuthenticator;
         readonly IZipFactory zipFactory;
         readonly ILogger log;
 
-        public Downloader(SoftwareServer softwareServer, SoftwareAuthenticator softwareAuthentication, IZipFactory zipFactory, ILogger log)
+        public Downloader(SoftwareServer softwareServer, SoftwareAuthenticator softwareAuthenticator, IZipFactory zipFactory, ILogger log)
         {
             this.softwareServer = softwareServer;
-            this.softwareAuthentication = softwareAuthentication;
+            this.softwareAuthenticator = softwareAuthenticator;
             this.zipFactory = zipFactory;
             this.log = log.ForContext<Downloader>();
         }
@@ -36,7 +36,7 @@ namespace Zenvonix.Deployment.Launcher
                     return false;
                 }
                 // Verify signature
-                if (!await softwareAuthentication.VerifyStream(ms, software.ToAuthenticationMetadata()))
+                if (!await softwareAuthenticator.VerifyStream(ms, software.ToAuthenticationMetadata()))
                 {
                     return false;
                 }
