@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Threading;
 
 namespace Zenvonix.Deployment.Launcher
 {
@@ -12,12 +13,12 @@ namespace Zenvonix.Deployment.Launcher
         {
         }
 
-        protected override HttpRequestMessage ProcessRequest(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+        protected override HttpRequestMessage ProcessRequest(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             return request;
         }
 
-        protected override HttpResponseMessage ProcessResponse(HttpResponseMessage response, System.Threading.CancellationToken cancellationToken)
+        protected override HttpResponseMessage ProcessResponse(HttpResponseMessage response, CancellationToken cancellationToken)
         {
             return response;
         }

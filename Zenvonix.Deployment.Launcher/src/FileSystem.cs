@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 
@@ -20,7 +21,7 @@ namespace Zenvonix.Deployment.Launcher
         /// </summary>
         public long? GetFreeDriveSpace(string driveName)
         {
-            return DriveInfo.GetDrives().FirstOrDefault(d => d.IsReady && d.Name.Equals(driveName, System.StringComparison.OrdinalIgnoreCase))?.TotalFreeSpace;
+            return DriveInfo.GetDrives().FirstOrDefault(d => d.IsReady && d.Name.Equals(driveName, StringComparison.OrdinalIgnoreCase))?.TotalFreeSpace;
         }
     }
 }

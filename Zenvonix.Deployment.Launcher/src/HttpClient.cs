@@ -1,9 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Zenvonix.Deployment.Launcher
@@ -22,7 +26,7 @@ namespace Zenvonix.Deployment.Launcher
         /// <summary>
         /// Manual mode means only the certificates added here are offered to the server.
         /// </summary>
-        private System.Net.Http.HttpMessageHandler CreateCertificateHttpMessageHandler()
+        private HttpMessageHandler CreateCertificateHttpMessageHandler()
         {
             HttpClientHandler clientHandler = new HttpClientHandler();
             clientHandler.ClientCertificateOptions = ClientCertificateOption.Manual;
@@ -33,7 +37,7 @@ namespace Zenvonix.Deployment.Launcher
                 GetClientAuthCertificateCandidates()
                     .ForEach(x => clientHandler.ClientCertificates.Add(x));
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 logger.Warning($"Failed to get client certificates, will continue anyway.\r\n{e}");
             }
@@ -46,13 +50,13 @@ namespace Zenvonix.Deployment.Launcher
         /// signatures, carry the client-authentication usage (1.3.6.1.5.5.7.3.2) and have a private
         /// key. An empty list is returned when none qualify.
         /// </summary>
-        private System.Collections.Generic.List<X509Certificate2> GetClientAuthCertificateCandidates()
+        private List<X509Certificate2> GetClientAuthCertificateCandidates()
         {
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadOnly);
                 var candidates = store.Certificates
-                    .Find(X509FindType.FindByTimeValid, System.DateTime.Now, true)
+                    .Find(X509FindType.FindByTimeValid, DateTime.Now, true)
                     .Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false)
                     .Find(X509FindType.FindByApplicationPolicy, "1.3.6.1.5.5.7.3.2", false)
                     .Cast<X509Certificate2>()
@@ -72,12 +76,12 @@ namespace Zenvonix.Deployment.Launcher
 
         public HttpRequestHeaders DefaultRequestHeaders => httpClient.DefaultRequestHeaders;
 
-        public Task<HttpResponseMessage> GetAsync(System.Uri requestUri)
+        public Task<HttpResponseMessage> GetAsync(Uri requestUri)
         {
             return httpClient.GetAsync(requestUri);
         }
 
-        public Task<HttpResponseMessage> PostAsync(System.Uri requestUri, string jsonContent)
+        public Task<HttpResponseMessage> PostAsync(Uri requestUri, string jsonContent)
         {
             StringContent content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
 
@@ -87,7 +91,7 @@ namespace Zenvonix.Deployment.Launcher
         /// <summary>
         /// Goes through the certificate handler, so downloads present the same client certificates.
         /// </summary>
-        public Task<HttpStatusCode> DownloadAsync(System.Uri requestUri, System.IO.Stream destination, System.IProgress<float> onProgress, System.Threading.CancellationToken cancellationToken = default)
+        public Task<HttpStatusCode> DownloadAsync(Uri requestUri, Stream destination, IProgress<float> onProgress, CancellationToken cancellationToken = default)
         {
             return httpClient.DownloadAsync(requestUri, destination, onProgress, cancellationToken);
         }

@@ -16,6 +16,6 @@ namespace Zenvonix.Deployment.Launcher
         /// <summary>
         /// Throws if a file to extract already exists.
         /// </summary>
-        void ExtractToDirectory(string destinationDiretoryName);
+        void ExtractToDirectory(string destinationDirectoryName);
     }
 }

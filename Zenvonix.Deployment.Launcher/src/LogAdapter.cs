@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Serilog;
+using Serilog.Events;
 
 namespace Zenvonix.Deployment.Launcher
 {
@@ -22,7 +23,7 @@ namespace Zenvonix.Deployment.Launcher
         public void Error(string message)
         {
             log.Error(message);
-            if (log.IsEnabled(Serilog.Events.LogEventLevel.Error))
+            if (log.IsEnabled(LogEventLevel.Error))
             {
                 // An entry is kept only when the level is enabled, so the collected list matches
                 // what Serilog writes. The "s" format is a sortable local time without an offset.
@@ -33,7 +34,7 @@ namespace Zenvonix.Deployment.Launcher
         public void Warning(string message)
         {
             log.Warning(message);
-            if (log.IsEnabled(Serilog.Events.LogEventLevel.Warning))
+            if (log.IsEnabled(LogEventLevel.Warning))
             {
                 messages.Add($"{DateTime.Now:s}|WRN|{message}");
             }
@@ -42,7 +43,7 @@ namespace Zenvonix.Deployment.Launcher
         public void Information(string message)
         {
             log.Information(message);
-            if (log.IsEnabled(Serilog.Events.LogEventLevel.Information))
+            if (log.IsEnabled(LogEventLevel.Information))
             {
                 messages.Add($"{DateTime.Now:s}|INF|{message}");
             }
@@ -51,7 +52,7 @@ namespace Zenvonix.Deployment.Launcher
         public void Verbose(string message)
         {
             log.Verbose(message);
-            if (log.IsEnabled(Serilog.Events.LogEventLevel.Verbose))
+            if (log.IsEnabled(LogEventLevel.Verbose))
             {
                 messages.Add($"{DateTime.Now:s}|VRB|{message}");
             }
@@ -60,7 +61,7 @@ namespace Zenvonix.Deployment.Launcher
         public void Debug(string message)
         {
             log.Debug(message);
-            if (log.IsEnabled(Serilog.Events.LogEventLevel.Debug))
+            if (log.IsEnabled(LogEventLevel.Debug))
             {
                 messages.Add($"{DateTime.Now:s}|DBG|{message}");
             }

@@ -7,6 +7,7 @@ using System.Security.Principal;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 using Serilog.Core;
+using Serilog.Events;
 
 namespace Zenvonix.Deployment.Launcher
 {
@@ -15,7 +16,7 @@ namespace Zenvonix.Deployment.Launcher
         private static readonly string ConfigDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private const string LineTemplate = "[{Timestamp:o} {Level:u3}] {Message:lj}{Exception} ■ {SourceContext} ■ {Properties:j}{NewLine}";
 
-        private static string EnvironmentStr => Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") ??
+        private static string EnvironmentName => Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") ??
                                                 Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") ??
                                                 "Production";
 
@@ -23,10 +24,10 @@ namespace Zenvonix.Deployment.Launcher
         /// Built anew on every access. The base appsettings.json is required and throws if missing,
         /// the environment file is optional, and environment variables override both.
         /// </summary>
-        private static IConfiguration LoggerConfiguration => new ConfigurationBuilder()
+        private static IConfiguration Configuration => new ConfigurationBuilder()
             .SetBasePath(System.IO.Directory.GetCurrentDirectory())
             .AddJsonFile(Path.Combine(ConfigDirectory, "appsettings.json"), false, false)
-            .AddJsonFile(Path.Combine(ConfigDirectory, $"appsettings.{EnvironmentStr}.json"), true)
+            .AddJsonFile(Path.Combine(ConfigDirectory, $"appsettings.{EnvironmentName}.json"), true)
             .AddEnvironmentVariables()
             .Build();
 
@@ -34,11 +35,11 @@ namespace Zenvonix.Deployment.Launcher
         {
             // The minimum level comes from configuration. The sinks' Verbose restriction only
             // stops them filtering further.
-            var consoleLogger = new LoggerConfiguration()
+            var loggerConfiguration = new LoggerConfiguration()
                 .Enrich.FromLogContext()
                 .Enrich.WithMachineName()
-                .ReadFrom.Configuration(LoggerConfiguration)
-                .WriteTo.Console(restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Verbose,
+                .ReadFrom.Configuration(Configuration)
+                .WriteTo.Console(restrictedToMinimumLevel: LogEventLevel.Verbose,
                                  outputTemplate: LineTemplate
                     );
 
@@ -57,8 +58,8 @@ namespace Zenvonix.Deployment.Launcher
             // before the extension.
             var fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zenvonix", "Log", "Launcher", $"Zenvonix.Launcher-{userId}-.log");
             // Each file is capped at 1 GB, with 14 daily files kept.
-            return consoleLogger.WriteTo.File(fileName,
-                restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Verbose,
+            return loggerConfiguration.WriteTo.File(fileName,
+                restrictedToMinimumLevel: LogEventLevel.Verbose,
                 outputTemplate: LineTemplate,
                 fileSizeLimitBytes: 1024 * 1024 * 1024, // 1 GB
                 rollingInterval: RollingInterval.Day,

@@ -53,7 +53,7 @@ namespace Zenvonix.Deployment.Launcher
             Process currentProcess = Process.GetCurrentProcess();
             if (currentProcess.ProcessName != exe)
             {
-                throw new UnexpectedProcessNameException(@"The binary has a different name than expected: '" + currentProcess.ProcessName + @"'. It can only run with its proper name: '" + exe + @"'");
+                throw new UnexpectedProcessNameException("The binary has a different name than expected: '" + currentProcess.ProcessName + "'. It can only run with its proper name: '" + exe + "'");
             }
         }
 

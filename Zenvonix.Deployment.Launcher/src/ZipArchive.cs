@@ -4,7 +4,7 @@ using System.IO.Compression;
 
 namespace Zenvonix.Deployment.Launcher
 {
-    public sealed class ZipArchive: IZipArchive, IDisposable
+    public sealed class ZipArchive : IZipArchive, IDisposable
     {
         private readonly System.IO.Compression.ZipArchive archive;
 
@@ -18,9 +18,9 @@ namespace Zenvonix.Deployment.Launcher
             archive.Dispose();
         }
 
-        public void ExtractToDirectory(string destinationDiretoryName)
+        public void ExtractToDirectory(string destinationDirectoryName)
         {
-            string fullPathToDestinationDirectoryName = Path.GetFullPath(destinationDiretoryName);
+            string fullPathToDestinationDirectoryName = Path.GetFullPath(destinationDirectoryName);
             // The separator keeps the destination a directory prefix. For example, "C:\out\"
             // rather than "C:\out", which would also prefix "C:\outside".
             if (!fullPathToDestinationDirectoryName.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
@@ -29,7 +29,7 @@ namespace Zenvonix.Deployment.Launcher
             }
 
             // Throws if a target file already exists.
-            ZipFileExtensions.ExtractToDirectory(archive, fullPathToDestinationDirectoryName);
+            archive.ExtractToDirectory(fullPathToDestinationDirectoryName);
         }
     }
 }
